@@ -3,7 +3,6 @@ namespace WPFExcelReport
     /// <summary>
     /// Interaction logic for DORRIVO.xaml
     /// </summary>
-    using WPFExcelReport.Objects;
     using System;
     using System.Activities.Presentation.Model;
     using System.Collections.Generic;
@@ -22,17 +21,10 @@ namespace WPFExcelReport
     using System.Windows.Forms;
     using ReflectionStudio.Components.UserControls;
     using ReflectionStudio.Core;
-    using ReflectionStudio.Core.Configuration;
-    using ReflectionStudio.Core.Database;
-    using ReflectionStudio.Core.Data;
     using ReflectionStudio.Core.Events;
     using ReflectionStudio.Core.Helpers;
-    using ReflectionStudio.Core.SystemCheck;
-    using ReflectionStudio.Core.Tasks;
     using System.Windows.Threading;
 
-    using Microsoft.Windows.Controls;
-    using XYClass;
 
     using System.Security;
     using System.Windows.Controls.Primitives;

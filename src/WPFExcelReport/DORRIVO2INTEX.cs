@@ -24,43 +24,6 @@ namespace WPFExcelReport
         private INTEX.DataBase.Tools.INTEXDBC INTEXDBC;
 
         /// <summary>
-        /// Returns the last num characters; if num exceeds the length (or str is null) the
-        /// exception is swallowed and str comes back unchanged.
-        /// </summary>
-        public String Right(String str, int num)
-        {
-            //截取字符串右边的内容
-            try
-            {
-                int len = str.Length;
-                str = str.Substring(len - num, num);
-            }
-            catch (Exception ex)
-            {
-            }
-            return str;
-        }
-
-        /// <summary>
-        /// Pads with spaces before cutting so a short value is returned right-padded to num
-        /// characters; num beyond the padded length returns the padded string untrimmed.
-        /// </summary>
-        public String Left(String str, int num)
-        {
-            //截取字符左边的内容
-            try
-            {
-                int len = str.Length;
-                str += "                                                                                ";
-                str = str.Substring(0, num);
-            }
-            catch (Exception ex)
-            {
-            }
-            return str;
-        }
-
-        /// <summary>
         /// 获取应用程序路径
         /// </summary>
         public String ApplicationPath
@@ -148,7 +111,7 @@ namespace WPFExcelReport
             return true;
         }
 
-        public void ReSet(DataSet setData, DataSet setDispo)
+        public void ReSet(DataSet setData, DataSet setDispo = null)
         {
             try
             {
