@@ -535,11 +535,30 @@ namespace WPFExcelReport
 
         private void btnQuery_Click(object sender, EventArgs e)
         {
+            try
+            {
+                String xEKKAUFKRS = m_Data.Right("  " + txtEKPAUFKRS.Text.ToString().Trim(), 2);
+                String xEKKAUFLFD = m_Data.Right("000000" + txtEKPAUFLFD.Text.ToString().Trim(), 6);
+                DataSet eKPOS = INTEXDBC.QueryEKPOS("00", xEKKAUFKRS, xEKKAUFLFD, 1);
+                listABPOS.Text = "";
+                foreach (DataRow row in eKPOS.Tables["EKPOS"].Rows)
+                {
+                    listABPOS.Text += row["EKPAUFKRS"].ToString() + "-" + row["EKPAUFLFD"].ToString() + "-" + row["EKPAUFPOS"].ToString() + " " + row["EKPME1"].ToString() + Environment.NewLine;
+                }
+            }
+            catch (Exception msg)
+            {
+                Tracer.Error(msg.StackTrace, msg);
+            }
         }
 
         private void btnPrint_Click(object sender, EventArgs e)
         {
-
+            System.Windows.Controls.PrintDialog dialog = new System.Windows.Controls.PrintDialog();
+            if (dialog.ShowDialog() == true)
+            {
+                dialog.PrintVisual(dlgABPOS_EXT, this.Name);
+            }
         }
 
         #endregion

@@ -31,8 +31,8 @@ namespace WPFExcelReport
 
         /// <summary>
         /// Moves every file from 01Temp into 02Incoming, but converts only the first incoming file
-        /// per call. last becomes true only when exactly one file was waiting, so the caller keeps
-        /// calling until the queue is down to its final file.
+        /// per call. last becomes true when at most one file was waiting, so the caller keeps
+        /// calling until the queue is down to its final file or empty.
         /// </summary>
         public DataSet GetJob(ref bool last)
         {
@@ -70,7 +70,7 @@ namespace WPFExcelReport
                     destfile = strFile.Replace("\\02Incoming\\", "\\03Done\\");
                     File.Move(strFile, destfile);
                 }
-                if (filelist.Length == 1)
+                if (filelist.Length <= 1)
                 {
                     last = true;
                 }
@@ -452,13 +452,6 @@ namespace WPFExcelReport
                             fileSet = new DataSet();
                             //读取Excle文件并保存到本地
                             fileSet = exAgent.LoadDataTableDef(file, "", 50);
-                            if (fileSet.Tables.Contains("EKPOS_EXT"))
-                            {
-                                // The loaded EKPOS_EXT table is emptied before it is merged and
-                                // written out. The XML therefore carries that table's definition
-                                // without its rows.
-                                fileSet.Tables["EKPOS_EXT"].Clear();
-                            }
                             retSet.Merge(fileSet);
                             // The file-time suffix keeps repeated loads of the same workbook from
                             // writing to the same XML name.
@@ -531,10 +524,9 @@ namespace WPFExcelReport
                 {
                     rds = Convert2EKKOPF(dwData);
                     retSet.Merge(rds);
-                    // For an empty header result, it always logs the key of the first header row,
-                    // not the row currently being converted.
+                    // For an empty header result, it logs the key of the row being converted.
                     if (rds.Tables[0].Rows.Count == 0)
-                        TraceMessage += SetExt.Tables["EKKOPF_EXT"].Rows[0]["EKKAUFKRS"].ToString() + SetExt.Tables["EKKOPF_EXT"].Rows[0]["EKKAUFLFD"].ToString();
+                        TraceMessage += dwData["EKKAUFKRS"].ToString() + dwData["EKKAUFLFD"].ToString();
                 }
             }
             catch (Exception Exp)
