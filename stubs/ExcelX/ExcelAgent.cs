@@ -35,7 +35,7 @@ namespace ExcelX.ExcelLib
                     int count = Math.Min(reader.FieldCount, columns);
                     while (reader.Read())
                     {
-                        string[] cells = Enumerable.Range(0, count).Select(i => reader.GetValue(i) == null ? null : reader.GetValue(i).ToString()).ToArray();
+                        string[] cells = Enumerable.Range(0, count).Select(i => reader.GetValue(i)?.ToString()).ToArray();
                         if (tb.Columns.Count == 0)
                         {
                             foreach (string name in cells)
