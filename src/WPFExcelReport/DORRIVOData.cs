@@ -31,8 +31,8 @@ namespace WPFExcelReport
 
         /// <summary>
         /// Moves every file from 01Temp into 02Incoming, but converts only the first incoming file
-        /// per call. last becomes true when at most one file was waiting, so the caller keeps
-        /// calling until the queue is down to its final file or empty.
+        /// per call. last becomes true when at most one file was waiting, or when a step throws,
+        /// so the caller keeps calling until the queue is down to its final file or empty.
         /// </summary>
         public DataSet GetJob(ref bool last)
         {
@@ -77,6 +77,7 @@ namespace WPFExcelReport
             }
             catch (Exception Exp)
             {
+                last = true;
                 Tracer.Error(Exp.StackTrace, Exp);
             }
             return dsUnion;
@@ -101,8 +102,8 @@ namespace WPFExcelReport
         }
 
         /// <summary>
-        /// Runs jobs until GetJob reports the last file. data is never cleared, so each AutoConvert
-        /// pass receives the lines and headers of every file read so far, not just the newest one.
+        /// Runs jobs until GetJob reports the last file. data starts empty on each pass, so each
+        /// AutoConvert pass receives the lines and headers of the newest file only.
         /// </summary>
         public void AutoRun()
         {
@@ -112,6 +113,7 @@ namespace WPFExcelReport
             do
             {
                 last = false;
+                data = new DataSet();
                 DataSet data1 = GetJob(ref last);
                 data.Merge(data1);
                 AutoConvert(data);
@@ -177,6 +179,7 @@ namespace WPFExcelReport
                 bool success = true;
                 string failreason = "";
                 setIntex = ConvertToIntex(ref success, ref failreason);
+                if (!success) { return; }
 
                 m_wintex = new DORRIVO2INTEX(OracleDB, proxy);
                 m_wintex.ReSet(setIntex, null);

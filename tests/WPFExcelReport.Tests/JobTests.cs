@@ -4,6 +4,7 @@ using System.Data.OracleClient;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Threading.Tasks;
 using INTEX.DataBase.Tools;
 using ReflectionStudio.Core;
 using WPFExcelReport;
@@ -50,6 +51,15 @@ namespace WPFExcelReport.Tests
             Assert.Equal("0", saved[1]["EKPME3"]);
             DataTable head = erp.QueryEKKOPF(saved[0], 3).Tables["EKKOPF"];
             Assert.Equal(12.5, Convert.ToDouble(head.Rows.Cast<DataRow>().Single()["EKKME1"]));
+
+            // A job whose conversion fails partway (no header table) saves none of its lines.
+            DataSet headless = new DataSet();
+            headless.Tables.Add(Table("EKPOS_EXT", lines, new object[] { "C0", "100228", "001", "L01", "G1", "A1", "YARN", "ITX", "20240305", "B1", "10", "100" }));
+            new DORRIVOData(conn, proxy).AutoConvert(headless);
+            Assert.Empty(erp.QueryEKPOS("00", "C0", "100228", 1).Tables["EKPOS"].Rows);
+
+            // GetJob throws here, as the job folders under C:\IntexReport are missing: AutoRun must stop.
+            Assert.True(Task.Run(() => new DORRIVOData(conn, proxy).AutoRun()).Wait(10000));
         }
 
         [Fact]
