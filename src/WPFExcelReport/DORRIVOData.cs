@@ -468,7 +468,7 @@ namespace WPFExcelReport
                                 fileSet.WriteXml(XMLFile);
                             }
                             //复制到备份目录
-                            File.Copy(file, @"C:\IntexReport\Data\YCAATEK\EXCEL" + "\\P_" + shortFile);
+                            File.Copy(file, @"C:\IntexReport\Data\YCAATEK\EXCEL" + "\\P_" + shortFile, true);
                             //关闭exAgent
                             exAgent.Close();
                             File.Delete(file);
