@@ -143,6 +143,7 @@ namespace WPFExcelReport
         private void bgWorker_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
         {
             this.IsRunning = false;
+            if (JobQueue.Count > 0) { bgWorker.RunWorkerAsync(); }
         }
 
         /// <summary>
@@ -232,7 +233,8 @@ namespace WPFExcelReport
         /// <summary>
         /// Reloads the job into SetExt and enqueues a merged copy, so a later reload cannot change
         /// a batch that is already waiting. The worker is started only when it is idle; a running
-        /// worker picks up the new batch from the queue on its own.
+        /// worker picks up the new batch from the queue on its own, or starts again for it when it
+        /// completes.
         /// </summary>
         public void SaveJob()
         {
@@ -241,14 +243,14 @@ namespace WPFExcelReport
             LoadJob();
             jobdata.Merge(this.SetExt);
 
-            JobQueue.Enqueue(jobdata);
+            lock (JobQueue) { JobQueue.Enqueue(jobdata); }
             if (IsRunning)
             {
                 return;
             }
             else
             {
-                if (!IsRunning)
+                if (!bgWorker.IsBusy)
                 {
                     bgWorker.RunWorkerAsync();
                 }
@@ -327,6 +329,7 @@ namespace WPFExcelReport
             }
             catch (Exception msg)
             {
+                success = false;
                 Tracer.Error(msg.StackTrace, msg);
             }
         }
@@ -348,6 +351,7 @@ namespace WPFExcelReport
             }
             catch (Exception msg)
             {
+                result = false;
                 Tracer.Error(msg.StackTrace, msg);
             }
             return result;
@@ -374,7 +378,7 @@ namespace WPFExcelReport
         /// <summary>
         /// Runs on the background worker thread. It drains the queue one batch at a time and stops
         /// once the queue is empty. After that, RunWorkerCompleted clears IsRunning so the next
-        /// save starts the worker again.
+        /// save starts the worker again; a batch saved meanwhile starts it at once.
         /// </summary>
         public void AutoRun()
         {
@@ -383,8 +387,11 @@ namespace WPFExcelReport
                 DataSet jobdata = new DataSet();
                 while (isrun)
                 {
-                    if (JobQueue.Count <= 0) { break; }
-                    jobdata = JobQueue.Dequeue();
+                    lock (JobQueue)
+                    {
+                        if (JobQueue.Count <= 0) { break; }
+                        jobdata = JobQueue.Dequeue();
+                    }
                     AutoConvert(jobdata);
                 }
             }
@@ -456,11 +463,10 @@ namespace WPFExcelReport
                         }
                     }));
 
-                // The upload runs only when conversion reported success. A failed batch is dropped
-                // after its conversion.
-                if (success)
+                // The upload runs only when conversion reported success, and the status only when
+                // the upload did. A failed batch is dropped after its conversion.
+                if (success && Upload2Intex(ref jobdata))
                 {
-                    Upload2Intex(ref jobdata);
                     EventDispatcher.Instance.RaiseStatus("保存到Intex:", StatusEventType.Progress);
                 }
 
