@@ -88,9 +88,7 @@ namespace WPFExcelReport
                 foreach (DataRow AEKKOPF in SetData.Tables["EKKOPF"].Rows)
                 {
                     EventDispatcher.Instance.RaiseStatus("开始创建EKKOPF:" + AEKKOPF["EKKAUFKRS"].ToString() + "_" + AEKKOPF["EKKAUFLFD"].ToString(), StatusEventType.ProcessStatus);
-                    // The database version is passed as a fixed literal, not ITXDBVERSION from
-                    // ReSet.
-                    this.INTEXDBC.SaveEKKOPF(AEKKOPF, "50.24");
+                    this.INTEXDBC.SaveEKKOPF(AEKKOPF, ITXDBVERSION);
                 }
 
             }
@@ -105,7 +103,7 @@ namespace WPFExcelReport
                     String _EKPAUFKRS = AEKPOS["EKPAUFKRS"].ToString();
                     String _EKPAUFLFD = AEKPOS["EKPAUFLFD"].ToString();
                     String _EKPAUFPOS = AEKPOS["EKPAUFPOS"].ToString();
-                    this.INTEXDBC.SaveEKPOS(AEKPOS, "50.24");
+                    this.INTEXDBC.SaveEKPOS(AEKPOS, ITXDBVERSION);
                 }
             }
             return true;
