@@ -69,17 +69,17 @@ namespace WPFExcelReport
                 this.INTEXDBC = new INTEX.DataBase.Tools.INTEXDBC(this.OracleDB, this.proxy);
             }
 
-            //S取系统ITXDATE
-            DateTime _todayDate1 = DateTime.Now;
+            //取系统ITXDATE
+            DateTime todayDate = DateTime.Now;
             // Builds ITXDATE as yyyyMMdd, e.g. 2024-3-5 gives "2024" + "03" + "05" = "20240305";
             // Right keeps the last two chars of the "00"-padded value.
-            today = _todayDate1.Year.ToString() + this.Right("00" + _todayDate1.Month.ToString(), 2) +
-                     this.Right("00" + _todayDate1.Day.ToString(), 2);
+            today = todayDate.Year.ToString() + this.Right("00" + todayDate.Month.ToString(), 2) +
+                     this.Right("00" + todayDate.Day.ToString(), 2);
             // Overwrites any ITXDATE loaded by ReSet, so each run is stamped with the current
             // date.
             this.ITXDATE = today;
 
-            //3.1创只生成模版ITEkkopf表数据
+            //创只生成模版ITEkkopf表数据
             if (SetData.Tables.Contains("EKKOPF"))
             {
 
@@ -92,17 +92,13 @@ namespace WPFExcelReport
                 }
 
             }
-            //4.1创只生成模版ITETempekpos表数据
+            //创只生成模版ITETempekpos表数据
             if (SetData.Tables.Contains("EKPOS"))
             {
 
                 foreach (DataRow AEKPOS in SetData.Tables["EKPOS"].Rows)
                 {
                     EventDispatcher.Instance.RaiseStatus("开始创建EKPOS:" + AEKPOS["EKPAUFKRS"].ToString() + "_" + AEKPOS["EKPAUFLFD"].ToString() + "_" + AEKPOS["EKPAUFPOS"].ToString(), StatusEventType.ProcessStatus);
-                    String _EKPMANDANT = AEKPOS["EKPMANDANT"].ToString();
-                    String _EKPAUFKRS = AEKPOS["EKPAUFKRS"].ToString();
-                    String _EKPAUFLFD = AEKPOS["EKPAUFLFD"].ToString();
-                    String _EKPAUFPOS = AEKPOS["EKPAUFPOS"].ToString();
                     this.INTEXDBC.SaveEKPOS(AEKPOS, ITXDBVERSION);
                 }
             }
