@@ -36,12 +36,9 @@ namespace WPFExcelReport
         /// </summary>
         public DataSet GetJob(ref bool last)
         {
-            ArrayList a = new ArrayList();
-            a.Add("A"); a.Add("B"); a.Add("C");
-            string strA = a[0] as string;  
             DataSet ds = new DataSet();
             DataSet dsUnion = new DataSet();
-            string sourcefile, destfile;
+            string destfile;
             string[] filelist;
             try
             {
@@ -206,7 +203,6 @@ namespace WPFExcelReport
             // Overwrites the client field of the input row with "00" before the query. The
             // caller's row is changed as a side effect.
             dwInput["EKPMANDANT"] = "00";
-            string ITXMANDANT = dwInput["EKPMANDANT"].ToString();
             string strKRS = dwInput["EKPAUFKRS"].ToString();
             string strLFD = dwInput["EKPAUFLFD"].ToString();
             ds = INTEXDBC.QueryEKKOPF(dwInput, 3);
@@ -244,7 +240,6 @@ namespace WPFExcelReport
             DataSet Dispo = new DataSet();
             try
             {
-                ArrayList array = new ArrayList();
                 string strFilName = Path.Combine(PathHelper.ApplicationPath, @"Report\Interface\PRODSETUP.xls");
                 if (!File.Exists(strFilName))
                 {
@@ -265,7 +260,6 @@ namespace WPFExcelReport
                     File.Delete(strFilName);
                 }
                 Dispo.WriteXml(strFilName);
-                Dispo = new DataSet();
                 Dispo = LoadSetDispo(setID);
                 retSet.Merge(Dispo);
             }
@@ -325,9 +319,8 @@ namespace WPFExcelReport
         /// summed after converting the text to double. For example, lines with EKPME1 "10" and
         /// "2.5" give an EKKME1 of 12.5.
         /// </summary>
-        private DataSet  CreateEKKOPF_EXT(DataSet src, string file)
+        private DataSet CreateEKKOPF_EXT(DataSet src, string file)
         {
-            DataSet retSet = new DataSet();
             DataSet ConsSet = new DataSet();//数据集联合用于输出
             try
             {
@@ -393,27 +386,20 @@ namespace WPFExcelReport
             catch (Exception Exp)
             {
                 Tracer.Error(Exp.StackTrace, Exp);
-                TraceMessage += Exp.StackTrace + Environment.NewLine + Exp.Message.ToString();
+                TraceMessage += Exp.StackTrace + Environment.NewLine + Exp.Message;
 
             }
             return ConsSet;
 
         }
-        /// <summary>
-        /// isOK is always true here, so headers are always built from src.
-        /// </summary>
         private DataSet ConsolidateData(DataSet src, string file)
         {
             DataSet retSet = new DataSet();
             DataSet ConsSet = new DataSet();//数据集联合用于输出
-            bool isOK = true;
             try
             {
-                if (isOK)
-                {
-                    ConsSet =  CreateEKKOPF_EXT(src, file);
-                    retSet.Merge(ConsSet);
-                }
+                ConsSet = CreateEKKOPF_EXT(src, file);
+                retSet.Merge(ConsSet);
             }
             catch (Exception Exp)
             {
@@ -452,7 +438,6 @@ namespace WPFExcelReport
                         }
                         if (File.Exists(file))
                         {
-                            fileSet = new DataSet();
                             //读取Excle文件并保存到本地
                             fileSet = exAgent.LoadDataTableDef(file, "", 50);
                             retSet.Merge(fileSet);
@@ -510,7 +495,6 @@ namespace WPFExcelReport
         {
             DataSet retSet = new DataSet();
             DataSet rds = new DataSet();
-            DataTable dataTable = new DataTable();
             try
             {
                 Convert2Intex = new Convert2Intex(SetExt, dwIntexStd, this.OracleDB, proxy);
@@ -536,29 +520,26 @@ namespace WPFExcelReport
             {
                 success = false;
                 Tracer.Error(Exp.StackTrace, Exp);
-                TraceMessage += Exp.StackTrace + Environment.NewLine + Exp.Message.ToString();
+                TraceMessage += Exp.StackTrace + Environment.NewLine + Exp.Message;
 
             }
             return retSet;
         }
 
         /// <summary>
-        /// 表接口8200803
+        /// 表接口
         /// </summary>
         /// <param name="dwData">数据表行</param>
         public DataSet Convert2EKPOS(DataRow dwData)
         {
             DataSet retSet = new DataSet();
-            DataSet ds = new DataSet();
-            string strIndex = "EKPOS_MAP";
-            DataTable dtMap = new DataTable();
-            dtMap = SetExt.Tables[strIndex];//这个值在intex区
+            DataTable dtMap = SetExt.Tables["EKPOS_MAP"];//这个值在intex区
             DataTable dtEKPOS = new DataTable();
             dtEKPOS.TableName = "EKPOS";
             DataRow dwEKPOS = dtEKPOS.NewRow();
             var dataMap =
                  from dwMap in dtMap.AsEnumerable()
-                 where  dwMap["FILE"].ToString().Trim().Trim() == "EKPOS"
+                 where  dwMap["FILE"].ToString().Trim() == "EKPOS"
                  select dwMap;
              foreach (DataRow ddw in dataMap)
              {
@@ -573,22 +554,19 @@ namespace WPFExcelReport
             return retSet;
         }
         /// <summary>
-        /// 表接口8200803
+        /// 表接口
         /// </summary>
         /// <param name="dwData">数据表行</param>
         public DataSet Convert2EKKOPF(DataRow dwData)
         {
             DataSet retSet = new DataSet();
-            DataSet ds = new DataSet();
-            string strIndex = "EKKOPF_MAP";
-            DataTable dtMap = new DataTable();
-            dtMap = SetExt.Tables[strIndex];//这个值在intex区
+            DataTable dtMap = SetExt.Tables["EKKOPF_MAP"];//这个值在intex区
             DataTable dtEKKOPF = new DataTable();
             dtEKKOPF.TableName = "EKKOPF";
             DataRow dwEKKOPF = dtEKKOPF.NewRow();
             var dataMap =
                  from dwMap in dtMap.AsEnumerable()
-                 where dwMap["FILE"].ToString().Trim().Trim() == "EKKOPF"
+                 where dwMap["FILE"].ToString().Trim() == "EKKOPF"
                  select dwMap;
             foreach (DataRow ddw in dataMap)
             {
