@@ -52,7 +52,7 @@ namespace WPFExcelReport
                 int len = str.Length;
                 str = str.Substring(len - num, num);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             return str;
@@ -71,7 +71,7 @@ namespace WPFExcelReport
                 str += "                                                                                ";
                 str = str.Substring(0, num);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             return str;

@@ -28,7 +28,6 @@ namespace WPFExcelReport
 
     using System.Security;
     using System.Windows.Controls.Primitives;
-    using System.Windows.Media;
     using INTEX.DataBase;
     using INTEX.DataBase.Tools;
 
@@ -46,7 +45,7 @@ namespace WPFExcelReport
         /// Same year-month-day form as the working date, with month and day zero-padded to two
         /// digits.
         /// </summary>
-        private String Today { get { DateTime d = System.DateTime.Now; int iYear = d.Year; return iYear + m_Data.Right("00" + System.DateTime.Now.Month.ToString(), 2) + m_Data.Right("00" + System.DateTime.Now.Day.ToString(), 2); } }
+        private String Today { get { return System.DateTime.Now.Year + m_Data.Right("00" + System.DateTime.Now.Month.ToString(), 2) + m_Data.Right("00" + System.DateTime.Now.Day.ToString(), 2); } }
 
         public SETINTEXDB Set4ITX { get { return (SETINTEXDB)this.TryFindResource("Set4ITX"); } }
         public SETINTEXDB SetVITX { get { return (SETINTEXDB)this.TryFindResource("SetVITX"); } }
@@ -67,7 +66,7 @@ namespace WPFExcelReport
                     return null;
                 }
 
-                if ((((System.Data.DataRowView)(this.vwVAFARBEN_EXT.View.CurrentItem)) == null))
+                if (this.vwVAFARBEN_EXT.View.CurrentItem == null)
                 {
                     return null;
                 }
@@ -93,7 +92,7 @@ namespace WPFExcelReport
                     return null;
                 }
 
-                if ((((System.Data.DataRowView)(this.vwABPOS_MAT.View.CurrentItem)) == null))
+                if (this.vwABPOS_MAT.View.CurrentItem == null)
                 {
                     return null;
                 }
@@ -200,8 +199,8 @@ namespace WPFExcelReport
         private void btnLogIn_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             String MANDANT = txtMANDANT.Text.ToUpper();//客户
-            // The user ID is upper-cased and padded or cut to 8 characters, so "abc" becomes "ABC
-            // ".
+            // The user ID is upper-cased and padded or cut to 8 characters, so "abc" becomes
+            // "ABC     ".
             String UserID = m_Data.Left(txtUserID.Text.ToUpper() + "        ", 8);//用户名
             System.Security.SecureString Pwd = txtPassword.SecurePassword;//密码
             txtLogIn.Background = new SolidColorBrush(System.Windows.Media.Colors.Yellow);
@@ -428,7 +427,6 @@ namespace WPFExcelReport
         {
             try
             {
-                DataSet outresult = new DataSet();
                 success = true;
                 failreason = "";
                 EventDispatcher.Instance.RaiseStatus("开始转换:", StatusEventType.Information);
@@ -510,7 +508,7 @@ namespace WPFExcelReport
             {
                 // Deletion needs the flag changed from "N" first. Any other text is accepted as
                 // confirmation, and the flag goes back to "N" after a delete.
-                if (txtDelete.Text.ToString().Trim() == "N")
+                if (txtDelete.Text.Trim() == "N")
                 {
                     System.Windows.MessageBox.Show("如果你确认删除，请将标志改为Y");
                     return;
@@ -524,9 +522,9 @@ namespace WPFExcelReport
                 // Pads the keys to fixed widths before deleting. For example, "5" gives " 5",
                 // "123" gives "000123", and "7" gives "007". Longer input is cut to its rightmost
                 // characters.
-                String xEKKAUFKRS = m_Data.Right("  " + txtEKPAUFKRS.Text.ToString().Trim(),2);
-                String xEKKAUFLFD = m_Data.Right("000000" + txtEKPAUFLFD.Text.ToString().Trim(),6);
-                String xEKPAUFPOS = m_Data.Right("000" + txtEKPAUFPOS.Text.ToString().Trim(),3);
+                String xEKKAUFKRS = m_Data.Right("  " + txtEKPAUFKRS.Text.Trim(),2);
+                String xEKKAUFLFD = m_Data.Right("000000" + txtEKPAUFLFD.Text.Trim(),6);
+                String xEKPAUFPOS = m_Data.Right("000" + txtEKPAUFPOS.Text.Trim(),3);
                 m_wintex.Delete(xmand, xEKKAUFKRS, xEKKAUFLFD,xEKPAUFPOS);
                 
 
@@ -543,8 +541,8 @@ namespace WPFExcelReport
         {
             try
             {
-                String xEKKAUFKRS = m_Data.Right("  " + txtEKPAUFKRS.Text.ToString().Trim(), 2);
-                String xEKKAUFLFD = m_Data.Right("000000" + txtEKPAUFLFD.Text.ToString().Trim(), 6);
+                String xEKKAUFKRS = m_Data.Right("  " + txtEKPAUFKRS.Text.Trim(), 2);
+                String xEKKAUFLFD = m_Data.Right("000000" + txtEKPAUFLFD.Text.Trim(), 6);
                 DataSet eKPOS = INTEXDBC.QueryEKPOS("00", xEKKAUFKRS, xEKKAUFLFD, 1);
                 listABPOS.Text = "";
                 foreach (DataRow row in eKPOS.Tables["EKPOS"].Rows)
